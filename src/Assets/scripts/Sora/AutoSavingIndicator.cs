@@ -1,0 +1,27 @@
+using UnityEngine;
+
+public class AutoSavingIndicator : MonoBehaviour
+{
+    public bool isShown;
+
+    public void Show()
+    {
+        if (isShown) return;
+        isShown = true;
+        GetComponent<Animator>().SetTrigger("Shown");
+    }
+
+    public void Hide()
+    {
+        if (!isShown) return;
+        isShown = false;
+        GetComponent<Animator>().SetTrigger("Hidden");
+    }
+    void Start()
+    {
+    }
+
+    void Update()
+    {
+    }
+}
