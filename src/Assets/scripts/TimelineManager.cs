@@ -8,6 +8,7 @@ using UnityEngine.Rendering.PostProcessing;
 public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerUpHandler
 {
 	private delegate void BlockingActionDelegate();
+	private delegate void CommandDelegate(Dictionary<string, string> scriptPart);
 
 	/*
 	 * constants

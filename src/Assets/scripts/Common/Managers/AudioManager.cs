@@ -415,7 +415,7 @@ public class AudioManager : SingletonMonoBehaviour<AudioManager>
         }
     }
 
-    public void PlaySE(string filename, float volume) {   
+    public void PlaySE(string filename, float volume = 1.0f) {   
         AdvancedAudioClip clip = LoadAudio(filename);
         this.seSource.PlayOneShot(clip, volume);
 
