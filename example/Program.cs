@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 // The host's part: registers the game's data and scenes, starts it, then plays commands from standard input.
 public static class Program {
-    private const string IDENTIFIER = "com.example.syvalia";
+    public const string IDENTIFIER = "com.example.syvalia";
 
     public static void Main(string[] args) {
         EngineHost.Reset();
@@ -53,8 +53,12 @@ public static class Program {
     }
 
     // GameObject.Find, else the path as `screen` prints it (ChapterList names its section buttons "chapter/section")
+    public static GameObject Find(string path) {
+        return GameObject.Find(path) ?? ActiveObjects().Where(o => o.path == path).Select(o => o.target.gameObject).FirstOrDefault();
+    }
+
     private static void Point(string command, string path) {
-        GameObject target = GameObject.Find(path) ?? ActiveObjects().Where(o => o.path == path).Select(o => o.target.gameObject).FirstOrDefault();
+        GameObject target = Find(path);
         if (target == null) {
             Console.WriteLine("not found: " + path);
             return;

@@ -1059,6 +1059,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 		{
 			Debug.Log("item id is empty.");
 			this.CommandDone(0);
+			return;
 		}
 
 		switch (action)
@@ -1066,6 +1067,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 			case "ask":
 				//所持しているかクエリを送るだけ
 				storeClient.IsOwnProduct(itemId);
+				this.CommandDone(0);
 				break;
 			case "buy":
 				//購入後のコールバックを登録して購入処理
