@@ -1,25 +1,3 @@
-using UnityEngine;
-
-public class NextIndicator : MonoBehaviour {
-    private bool isShown;
-
-    public void Show() {
-        if (isShown) {
-            return;
-        }
-
-        isShown = true;
-
-        GetComponent<Animator>().SetTrigger("Shown");
-    }
-
-    public void Hide() {
-        if (!isShown) {
-            return;
-        }
-
-        isShown = false;
-
-        GetComponent<Animator>().SetTrigger("Hidden");
-    }
+// 次へ進めるときの表示。出し入れは LoadingView と同じ
+public class NextIndicator : LoadingView {
 }
