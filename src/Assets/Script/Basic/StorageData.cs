@@ -98,7 +98,7 @@ public class StorageData : SingletonMonoBehaviour<StorageData> {
         }
         if(res == null) {
             int l, r;
-            var rex = new Regex(@"([^\s\+\-\*/]+)\s*([\+\-\*/])\s*([^\s\+\-\*/]+)([\s\+\-\*/]*)");
+            var rex = new Regex(@"([^\s\+\-\*/]+)\s*([\+\-\*/])\s*([^\s\+\-\*/]+)(.*)");
             var match = rex.Match(val);
             while(match.Success){
                 if(!int.TryParse(Evaluate(match.Groups[1].Value), out l)){
