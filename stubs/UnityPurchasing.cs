@@ -4,31 +4,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Purchasing {
     public enum ProductType {
-        Consumable,
         NonConsumable,
-        Subscription,
     }
 
     public enum InitializationFailureReason {
         PurchasingUnavailable,
-        NoProductsAvailable,
-        AppNotKnown,
     }
 
     public enum PurchaseFailureReason {
-        PurchasingUnavailable,
-        ExistingPurchasePending,
-        ProductUnavailable,
-        SignatureInvalid,
-        UserCancelled,
         PaymentDeclined,
-        DuplicateTransaction,
-        Unknown,
     }
 
     public enum PurchaseProcessingResult {
         Complete,
-        Pending,
     }
 
     public interface IStoreListener {

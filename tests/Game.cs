@@ -14,7 +14,8 @@ public static class Game {
     public static readonly string TestResources = Path.Combine(AppContext.BaseDirectory, "Resources");
 
     public static string NewSave() {
-        return Path.Combine(Path.GetTempPath(), "syvalia-test-" + Guid.NewGuid() + ".json");
+        Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "saves"));
+        return Path.Combine(AppContext.BaseDirectory, "saves", Guid.NewGuid() + ".json");
     }
 
     // 起動して、最初の画面が出るまで待つ
@@ -58,6 +59,6 @@ public static class Game {
 
     // 例外やエラーがログに出ていないこと
     public static void AssertNoErrors() {
-        Assert.Empty(EngineHost.Logs.Where(l => l.StartsWith("[Exception]") || l.StartsWith("[Error]")));
+        Assert.DoesNotContain(EngineHost.Logs, l => l.StartsWith("[Exception]") || l.StartsWith("[Error]"));
     }
 }
