@@ -35,7 +35,12 @@ public class StartTests {
     public void BegunSectionIsSavedAndSurvivesRestart() {
         string save = Game.NewSave();
         Game.Start(Game.ProjectResources, save);
-        Game.Click(StartButton, 8000);
+        Game.Click(StartButton, 100);
+        Assert.Equal("Shown", Game.State("Canvas/AutoSavingIndicator"));
+        EngineHost.Wait(2400);
+        Assert.Equal("Hidden", Game.State("Canvas/AutoSavingIndicator"));
+        Assert.Equal("Shown", Game.State("Canvas/LoadingView"));
+        EngineHost.Wait(5400);
         Assert.Equal("begin", Game.Flag("_section_status_01_00"));
         Assert.Equal("chapter01:label_section_01_00", Game.Flag("_last_label"));
         for (int i = 0; i < 10 && Game.Flag("_section_status_01_01") != "begin"; i++) {
