@@ -1,11 +1,8 @@
-// Stand-in for the 2DxFX sprite effects asset (nothing drawn): the effect components only count their CallUpdate calls.
+// Stand-in for the 2DxFX sprite effects asset (nothing drawn): the effect components' CallUpdate does nothing.
 using UnityEngine;
 
 public abstract class _2dxFX_Base : MonoBehaviour {
-    public int updateCount;
-
     public void CallUpdate() {
-        updateCount++;
     }
 }
 

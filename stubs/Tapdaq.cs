@@ -11,13 +11,6 @@ namespace Tapdaq {
     }
 
     public class TDAdError {
-        public int code;
-        public string message;
-
-        public TDAdError(int code, string message) {
-            this.code = code;
-            this.message = message;
-        }
     }
 
     public class TDAdEvent {
@@ -31,11 +24,9 @@ namespace Tapdaq {
     }
 
     public class TDVideoReward {
-        public string Tag { get; private set; }
         public bool RewardValid { get; private set; }
 
-        public TDVideoReward(string tag, bool rewardValid) {
-            Tag = tag;
+        public TDVideoReward(bool rewardValid) {
             RewardValid = rewardValid;
         }
     }
@@ -91,7 +82,7 @@ namespace Tapdaq {
             }
             readyRewardedVideos.Remove(tag);
             Debug.Log("Tapdaq.AdManager.ShowRewardVideo " + tag);
-            TDCallbacks.RaiseRewardVideoValidated(new TDVideoReward(tag, rewardValid));
+            TDCallbacks.RaiseRewardVideoValidated(new TDVideoReward(rewardValid));
         }
 
         public static void LaunchMediationDebugger() {

@@ -274,7 +274,7 @@ namespace UnityEngine {
             return root;
         }
 
-        internal static GameObject LoadPrefab(string path, Func<GameObject> builder) {
+        internal static GameObject LoadPrefab(Func<GameObject> builder) {
             return Build(builder, true);
         }
 

@@ -37,7 +37,7 @@ namespace UnityEngine {
                         return go;
                     };
                 }
-                GameObject template = EngineHost.LoadPrefab(path, builder);
+                GameObject template = EngineHost.LoadPrefab(builder);
                 return type == typeof(GameObject) ? template : template.GetComponent(type);
             }
             if (type == typeof(TextAsset)) {
