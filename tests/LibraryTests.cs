@@ -15,6 +15,10 @@ public class LibraryTests {
         Assert.Equal(new[] { "a", "b,c", "say \"hi\"" }, rows[0]);
         Assert.Equal(new[] { "l1\nl2", "", "x" }, rows[1]);
         Assert.Equal(2, rows.Count);
+        // 空の "" と " で始まるcell、CRLF の行末
+        rows = CSVParser.LoadFromString("\"\",\"\"\"a\"\"\"\r\nx,y\r\n");
+        Assert.Equal(new[] { "", "\"a\"" }, rows[0]);
+        Assert.Equal(new[] { "x", "y" }, rows[1]);
 
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "k,\"v\"\"1\"\n");
@@ -30,6 +34,9 @@ public class LibraryTests {
         Assert.Equal("a5b-1c", s.EvalString("a%{n + 2}b%{n-4}c"));
         Assert.Equal("=6,1,ミナ", s.EvalString("=%{n*2},%{n/2},%{'ミナ'}"));
         Assert.Equal("=5", s.EvalString("=%{n * 2 - 1}"));
+        Assert.Equal("=-1", s.EvalString("=%{n - 5 + 1}"));
+        Assert.Equal("3人", s.EvalString("%{n}人"));
+        Assert.Equal("3人\n50%のミナ", s.EvalString("%{n}人\n50%の%{name}"));
         Assert.Equal("xy", s.EvalString("x%{nope}y"));
 
         s.SetFlagsRaw("k=n+1");
@@ -99,6 +106,8 @@ public class LibraryTests {
         Assert.Equal(6, rows.Count);
         Assert.Equal(("nothing", "1.5", "3", "100"), (rows[3]["command"], rows[3]["doNext"], rows[3]["lineNumber"], rows[3]["duration"]));
         Assert.Equal(("-1", "a/b", "やあ,ね"), (rows[4]["doNext"], rows[4]["person_id"], rows[4]["text"]));
+        Assert.True(t.ImportTimeLineFromCSV("chap1"));
+        Assert.Single(t.GetChapters());
         Game.AssertNoErrors();
     }
 

@@ -46,6 +46,7 @@ public class Timeline {
 		this.timelineScript         = new List<Dictionary<string, string>>();
 		this.timelineHeaderScript   = new List<Dictionary<string, string>>();
 		this.persons                = new Dictionary<string, Person>();
+		this.chapters               = new List<Chapter>();
 
 		TextAsset asset;
 		List<List<string>> loadedCSV = new List<List<string>>();

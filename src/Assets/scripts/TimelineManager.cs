@@ -316,7 +316,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 			try
 			{
 				effect = (PostProcessProfile)Resources.Load("PostProcessProfile/" + postEffect, typeof(PostProcessProfile));
-				retval = true;
+				retval = (effect != null);
 			}
 			catch
 			{
@@ -477,6 +477,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 		if (this.scene == null)
 		{
 			Debug.LogError("scene is not set");
+			this.CommandDone(0);
 			return;
 		}
 
@@ -1268,7 +1269,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 
 		this.isReady = true;
 
-        string label_name = storageData.Get<string>("_last_label", null);
+        string label_name = storageData.Get<string>("_last_label", "");
 		this.GotoLabel(label_name);
 		this.IncrementCounter();
 	}

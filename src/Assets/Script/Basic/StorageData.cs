@@ -65,7 +65,7 @@ public class StorageData : SingletonMonoBehaviour<StorageData> {
     public string EvalString(string str)
     {
         string _str = str;
-        var _evalRex = new Regex("([^%]+)%{([^}]+)}(.*)");
+        var _evalRex = new Regex("(.*?)%{([^}]+)}(.*)", RegexOptions.Singleline);
         var _evalMatch = _evalRex.Match(_str);
         while(_evalMatch.Success)
         {
@@ -98,7 +98,7 @@ public class StorageData : SingletonMonoBehaviour<StorageData> {
         }
         if(res == null) {
             int l, r;
-            var rex = new Regex(@"([^\s\+\-\*/]+)\s*([\+\-\*/])\s*([^\s\+\-\*/]+)(.*)");
+            var rex = new Regex(@"(-?[^\s\+\-\*/]+)\s*([\+\-\*/])\s*([^\s\+\-\*/]+)(.*)");
             var match = rex.Match(val);
             while(match.Success){
                 if(!int.TryParse(Evaluate(match.Groups[1].Value), out l)){

@@ -120,7 +120,7 @@ public class AdvancedAudioSource : MonoBehaviour
         source = gameObject.AddComponent<AudioSource>();
         source.playOnAwake = false;
         loopSource = gameObject.AddComponent<AudioSource>();
-        source.playOnAwake = false;
+        loopSource.playOnAwake = false;
         
         Loop = false;
     }

@@ -54,6 +54,10 @@ public static class CSVParser
                                 AddRow(sheet, ref row);
                             }
                         }
+                    } else if (c == '\"') {
+                        // 開きの直後の " : 空のcellの閉じか、"" の始まり
+                        prevQuote = true;
+                        continue;
                     } else {
                         cell.Append(c);
                         quote = false;
@@ -77,7 +81,7 @@ public static class CSVParser
                 } else if (c == '\"') {
                     quote = true;
                     cellHead = true;
-                } else {
+                } else if (c != '\r') { // CRLF の \r は捨てる
                     cell.Append(c);
                 }
             }

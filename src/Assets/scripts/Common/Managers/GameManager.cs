@@ -165,8 +165,9 @@ public class GameManager : SingletonMonoBehaviour<GameManager>
             if (pair.Value.Contains(ui)) {
                 // keyの削除だけだと、空のリストが残ってしまうので、値も削除する
                 uiGroup[pair.Key].Remove(ui);
-                if (uiGroup.Count <= 0) {
+                if (uiGroup[pair.Key].Count <= 0) {
                     uiGroup.Remove(pair.Key);
+                    break;
                 }
             }
         }
