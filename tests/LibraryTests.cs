@@ -35,7 +35,6 @@ public class LibraryTests {
         Assert.Equal("=6,1,ミナ", s.EvalString("=%{n*2},%{n/2},%{'ミナ'}"));
         Assert.Equal("=5", s.EvalString("=%{n * 2 - 1}"));
         Assert.Equal("=-1", s.EvalString("=%{n - 5 + 1}"));
-        Assert.Equal("3人", s.EvalString("%{n}人"));
         Assert.Equal("3人\n50%のミナ", s.EvalString("%{n}人\n50%の%{name}"));
         Assert.Equal("xy", s.EvalString("x%{nope}y"));
 
