@@ -404,7 +404,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 		if (balloonContainer == null || balloonContainer.IsSameContainer(scriptPart["side"], person) == false)
 		{
 			BalloonContainer prefab = Resources.Load<BalloonContainer>("Prefabs/Main/BalloonContainer");
-			balloonContainer = Instantiate(prefab, balloonView_content.transform) as BalloonContainer;
+			balloonContainer = Instantiate(prefab, balloonView_content.transform);
 			balloonContainer.SetSide(scriptPart["side"]);
 			balloonContainer.SetPerson(person);
 			if (this.sayEffects.Contains("overlap_after"))
@@ -662,7 +662,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 	{
 		Transform canvas_transform = this.transform;
 		SelectView prefab = Resources.Load<SelectView>("Prefabs/Common/SelectView");
-		SelectView selectView = Instantiate(prefab, canvas_transform) as SelectView;
+		SelectView selectView = Instantiate(prefab, canvas_transform);
 		selectView.name = "SelectDialog" + scriptPart["lineNumber"];
 		selectView.transform.SetParent(canvas_transform, false);
 		
@@ -972,7 +972,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
 		AdClient adClient = GameObject.Find("AdClient").GetComponent<AdClient>();
 		Transform canvas_transform = this.transform;
 		SelectView prefab = Resources.Load<SelectView>("Prefabs/Common/SelectView");
-		SelectView selectView = Instantiate(prefab, canvas_transform) as SelectView;
+		SelectView selectView = Instantiate(prefab, canvas_transform);
 		selectView.name = "GameoverDialog";
 		selectView.SetText(Common.CONST.DIALOG_MAIN_GAMEOVER);
 		selectView.AddButton(Common.CONST.BUTTON_MAIN_GAMEOVER_CONTINUE, () => {

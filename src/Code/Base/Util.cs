@@ -13,7 +13,7 @@ public static class Util {
 		timer.Elapsed += (source, e) => { method(); };
 		timer.Start();
 
-		return timer as IDisposable;
+		return timer;
 	}
 
 	/// <summary>
@@ -27,6 +27,6 @@ public static class Util {
 		timer.AutoReset = false;
 		timer.Start();
 
-		return timer as IDisposable;
+		return timer;
 	}
 }

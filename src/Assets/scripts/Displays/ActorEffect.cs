@@ -54,7 +54,7 @@ public class ActorEffect : MonoBehaviour
             return;
         }
 
-        GameObject effectPrefab = Object.Instantiate<GameObject>(Resources.Load<GameObject>("Prefabs/Main/ActorEffect/Effects/" + effectSettings["prefab"]), this.transform);
+        GameObject effectPrefab = Object.Instantiate(Resources.Load<GameObject>("Prefabs/Main/ActorEffect/Effects/" + effectSettings["prefab"]), this.transform);
         effectPrefab.name = type;
         effectPrefab.transform.SetParent(this.transform);
         

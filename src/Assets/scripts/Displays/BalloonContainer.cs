@@ -53,7 +53,7 @@ public class BalloonContainer : MonoBehaviour
             return null;
         }
         
-        Balloon balloon = Object.Instantiate<Balloon>(Resources.Load<Balloon>("Prefabs/Main/Balloon"), this.transform);
+        Balloon balloon = Object.Instantiate(Resources.Load<Balloon>("Prefabs/Main/Balloon"), this.transform);
         balloon.name = "balloon";
 
         balloon.SetText(serif, this.side);

@@ -40,11 +40,11 @@ public class RatioBar : MonoBehaviour
         float height = imageLeftRect.sizeDelta.y;
         imageLeftRect.sizeDelta = new Vector2(width, height);
         if (Progress < 0.5f) {
-            ratioTextLow.text = ((int)Mathf.FloorToInt(Progress * 100)).ToString() + " %";
+            ratioTextLow.text = Mathf.FloorToInt(Progress * 100).ToString() + " %";
             ratioTextHigh.text = "";
         } else {
             ratioTextLow.text = "";
-            ratioTextHigh.text = ((int)Mathf.FloorToInt(Progress * 100)).ToString() + " %";
+            ratioTextHigh.text = Mathf.FloorToInt(Progress * 100).ToString() + " %";
         }
     }
 
