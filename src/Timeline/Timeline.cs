@@ -121,14 +121,14 @@ public class Timeline {
 			if (clip == null) {
 				break;
 			}
-			float a;
-			float b;
-			float.TryParse(scriptData["loop_start"], out a);
-			float.TryParse(scriptData["loop_end"], out b);
-			if (a == 0 || b == 0) {
+			float loopStart;
+			float loopEnd;
+			float.TryParse(scriptData["loop_start"], out loopStart);
+			float.TryParse(scriptData["loop_end"], out loopEnd);
+			if (loopStart == 0 || loopEnd == 0) {
 				break;
 			}
-			clip.SetLoop(a, b);
+			clip.SetLoop(loopStart, loopEnd);
 			break;
 		case "chapter":
 			List<string> types = new List<string>();
@@ -155,8 +155,8 @@ public class Timeline {
 		if (line.Count < 1) {
 			return;
 		}
-		string[] commionData = line[0].Split('@');
-		string commandName   = commionData[0];
+		string[] commandData = line[0].Split('@');
+		string commandName   = commandData[0];
 
 		List<string> spec;
 		if (!CSV_BODY_ROW.TryGetValue(commandName, out spec)) {
@@ -164,8 +164,8 @@ public class Timeline {
 		}
 
 		float doNext = -1;
-		if (commionData.Length > 1) {
-			if (!float.TryParse(commionData[1], out doNext)) {
+		if (commandData.Length > 1) {
+			if (!float.TryParse(commandData[1], out doNext)) {
 				doNext = -1;
 			}
 		}

@@ -21,12 +21,11 @@ public class RatioBar : MonoBehaviour
 
     private float ratioToUnit(float ratio)
     {
-        float tmp = 0;
-        tmp = imageBackRect.sizeDelta.x * ratio;
-        if (tmp < Constants.WIDTH_MIN) {
-            tmp = Constants.WIDTH_MIN;
+        float width = imageBackRect.sizeDelta.x * ratio;
+        if (width < Constants.WIDTH_MIN) {
+            width = Constants.WIDTH_MIN;
         }
-        return tmp;
+        return width;
     }
 
     public void SetProgress(float progress)
