@@ -387,7 +387,7 @@ public class TimelineManager : MonoBehaviour, IPointerClickHandler, IPointerDown
             write_speed = 1;
         }
 
-		float wait_time = text.Length * 30 / write_speed;
+		float wait_time = text.Length * Common.CONST.MILLISECONDS_PER_CHAR / write_speed;
 
 		Transform actorView_transform = this.transform.Find("ActorView");
 		ActorView actorView = actorView_transform.GetComponent<ActorView>();
