@@ -22,7 +22,7 @@ public class TitleScreen : MonoBehaviour
 
     void Awake()
     {
-        storageData = StorageData.Instance; ;
+        storageData = StorageData.Instance;
         backgroundAnimator = transform.Find("Background").GetComponent<Animator>();
     }
 
